@@ -2,6 +2,7 @@
 // one in-memory object loaded from commserve.json. It keeps the global parameters and the rows that
 // the web server reads, acknowledges the messages sent to it, starts workflows, and, as a licence
 // server, refuses every licence key.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
@@ -42,9 +43,11 @@ namespace CommServeHost
 
         public (int, object) HandleMessage(object message, bool noWait, int userId, int localeId, string caller)
         {
-            if (message is StartWorkflow)
+            if (message is StartWorkflow workflow)
             {
-                return (0, new StartWorkflowResponse { jobId = Interlocked.Increment(ref lastJobId) });
+                int jobId = Interlocked.Increment(ref lastJobId);
+                Console.WriteLine($"Workflow [{workflow.workflow.workflowName}] started as job {jobId} for user {userId}");
+                return (0, new StartWorkflowResponse { jobId = jobId });
             }
 
             string userName = users.Find(u => u.userId == userId)?.userName;
