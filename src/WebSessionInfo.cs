@@ -13,14 +13,13 @@ namespace GALLANIX.WebServer
         public static IHttpContextAccessor HttpContextAccessor;
 
         private readonly HttpContext context;
-        private readonly int userId;
         private readonly string userName;
 
         public WebSessionInfo(IHttpContextAccessor accessor)
         {
             context = accessor.HttpContext;
             var user = CommServe.Current.users.Find(u => u.authToken == GetQSDKToken());
-            userId = user?.userId ?? 0;
+            UserId = user?.userId ?? 0;
             userName = user?.userName;
             LocaleString = context.Request.GetTypedHeaders().AcceptLanguage.FirstOrDefault()?.Value.Value ?? "en-US";
             LocaleId = CultureInfo.GetCultureInfo(LocaleString).LCID;
@@ -29,7 +28,7 @@ namespace GALLANIX.WebServer
         // The session of the request that the calling handler serves.
         public static WebSessionInfo Current => HttpContextAccessor.HttpContext.RequestServices.GetRequiredService<WebSessionInfo>();
 
-        public int UserId => userId;
+        public int UserId { get; }
 
         public int LocaleId { get; }
 
@@ -37,7 +36,7 @@ namespace GALLANIX.WebServer
 
         public void GetLoggedInUserInfo(ref Guid ssoToken, ref int userId, ref string userName)
         {
-            userId = this.userId;
+            userId = UserId;
             userName = this.userName;
         }
 
