@@ -442,7 +442,7 @@ namespace GALLANIX.WebServer.Controllers
                     {
                         url = url + @"/RestServlet/GetCustomerLicenseUsage?ccguid=" + WebUtility.UrlEncode(ccguid);
                         Logger.Write(Severity.Info, $"Forwarding request to url: {url.ToString()}");
-                        WebResponse wr = SendHTTPRequest(url, "GET", "", 30 * 1000, true);
+                        using WebResponse wr = SendHTTPRequest(url, "GET", "", 30 * 1000, true);
                         if (wr != null)
                         {
                             HttpWebResponse httpResp = wr as HttpWebResponse;
@@ -503,7 +503,7 @@ namespace GALLANIX.WebServer.Controllers
                     {
                         url = url + @"/RestServlet/MetallicLicenseKey";
                         Logger.Write(Severity.Info, $"Forwarding request to url: {url.ToString()}");
-                        WebResponse wr = SendHTTPRequest(url, "POST", XMLEncoder.encode(request), 30 * 1000, true);
+                        using WebResponse wr = SendHTTPRequest(url, "POST", XMLEncoder.encode(request), 30 * 1000, true);
                         if (wr != null)
                         {
                             HttpWebResponse httpResp = wr as HttpWebResponse;
@@ -654,11 +654,11 @@ namespace GALLANIX.WebServer.Controllers
                         {
                             r_qry.Append("&");
                             m_qry.Append("&");
-                            r_qry.Append(nameValue.name);
-                            m_qry.Append(nameValue.name);
+                            r_qry.Append(WebUtility.UrlEncode(nameValue.name));
+                            m_qry.Append(WebUtility.UrlEncode(nameValue.name));
                             r_qry.Append("=");
                             m_qry.Append("=");
-                            r_qry.Append(nameValue.value);
+                            r_qry.Append(WebUtility.UrlEncode(nameValue.value));
                             if (string.Compare(nameValue.name, "q") == 0)
                             {
                                 StringBuilder metricsQuery = new StringBuilder(nameValue.value);
@@ -672,6 +672,7 @@ namespace GALLANIX.WebServer.Controllers
                                 {
                                     int len = companyList.Count;
                                     int i = 0;
+                                    metricsQuery.Insert(0, "(").Append(")");
                                     metricsQuery.Append(" AND COMMSERVER_GUID IN (");
                                     foreach (CommCellEntity item in companyList)
                                     {
@@ -686,10 +687,10 @@ namespace GALLANIX.WebServer.Controllers
                                     }
                                     metricsQuery.Append(" )");
                                 }
-                                m_qry.Append(metricsQuery.ToString());
+                                m_qry.Append(WebUtility.UrlEncode(metricsQuery.ToString()));
                             }
                             else
-                                m_qry.Append(nameValue.value);
+                                m_qry.Append(WebUtility.UrlEncode(nameValue.value));
                         }
                     }
                 }
@@ -860,6 +861,7 @@ namespace GALLANIX.WebServer.Controllers
                                         {
                                             dsId = msg.datasourceId.ToString();
                                             dsName = msg.dataSourceName.ToString();
+                                            deleteUrlResponse = "";
 
                                             Logger.Write(Severity.Trace, "Deleting data sourceId {0} for data sourcename {1}", dsId, dsName);
                                             try
@@ -867,7 +869,7 @@ namespace GALLANIX.WebServer.Controllers
                                                 if (msg.datasourceId > 0)
                                                 {
 
-                                                    WebResponse wr = SendHTTPRequest(analyticsWebServerURL + @"/dcube/deleteDataSource/" + dsId + @"?harddelete=true", "POST", reqBody, 30 * 1000, true);
+                                                    using WebResponse wr = SendHTTPRequest(analyticsWebServerURL + @"/dcube/deleteDataSource/" + dsId + @"?harddelete=true", "POST", reqBody, 30 * 1000, true);
 
                                                     if (wr != null)
                                                     {
@@ -1222,6 +1224,12 @@ namespace GALLANIX.WebServer.Controllers
                     request.Method = method;
                 }
 
+                if (includeLoginToken)
+                {
+                    string qSDKToken = base.WebSessionInfo.GetQSDKToken();
+                    request.Headers.Add("Cookie2", qSDKToken);
+                }
+
                 if (bodyData != null && method.ToUpper() != "GET")
                 {
                     byte[] dataBytes = Encoding.UTF8.GetBytes(bodyData);
@@ -1229,12 +1237,6 @@ namespace GALLANIX.WebServer.Controllers
                     {
                         requestStream.Write(dataBytes, 0, dataBytes.Length);
                     }
-                }
-
-                if (includeLoginToken)
-                {
-                    string qSDKToken = base.WebSessionInfo.GetQSDKToken();
-                    request.Headers.Add("Cookie2", qSDKToken);
                 }
 
                 WebResponse response = request.GetResponse();

@@ -45,6 +45,11 @@ namespace WebServer.Tests
             Assert.Null(tina["102"]);
             Assert.Equal(2, tina["101"].Count());
             Assert.Equal(new[] { "8F2C1A40-0001" }, tina["201"].Select(d => (string)d["COMMSERVER_GUID"]));
+            var either = await Search("Warning OR Good", "QSDK-tina");
+            Assert.Equal(new[] { "8F2C1A40-0001" }, either["201"].Select(d => (string)d["COMMSERVER_GUID"]));
+
+            var owner = await Search("R&D");
+            Assert.Equal(new[] { 1, 0, 0 }, new[] { "101", "102", "201" }.Select(id => owner[id].Count()));
 
             var failed = await Search("failed");
             Assert.Equal(new[] { "db02" }, failed["101"].Select(d => (string)d["Client"]));
