@@ -60,13 +60,13 @@ namespace GALLANIX.WebServer.Controllers
             response.errorMessage = string.Empty;
             try
             {
-                DM2WebDB.WebReports.dmReportHandler instance = new DM2WebDB.WebReports.dmReportHandler();
+                DM2WebDB.WebReports.dmReportHandler reportClient = new DM2WebDB.WebReports.dmReportHandler();
                 Logger.Write(Severity.Notice, "Starting commcell group sync.");
 
                 string groupName = GetConvertParameter<string>("groupName", "SyncCommcellGroupAssociation");
                 int operation = GetConvertParameter<int>("operationType", "SyncCommcellGroupAssociation");
                 int groupType = GetConvertParameter<int>("groupType", 1, "SyncCommcellGroupAssociation");
-                instance.SyncCommCellGroupAssociation(groupName, operation, groupType);
+                reportClient.SyncCommCellGroupAssociation(groupName, operation, groupType);
             }
             catch (Exception ex)
             {
@@ -614,8 +614,8 @@ namespace GALLANIX.WebServer.Controllers
                 CVReportSearchMsgList dsList = null;
                 var report = new CVWebHandlerWebReport();
                 dsList = report.ReportSearchDataSourceInfo(false);
-                var reportsCVCloudDBContext = provider.GetService<ICommServeRESTApiDBContext>();
-                reportsCVCloudDBContext.GetDestinationClientID(ref clientId, false);
+                var commServeDBContext = provider.GetService<ICommServeRESTApiDBContext>();
+                commServeDBContext.GetDestinationClientID(ref clientId, false);
                 bool isMetricInstalled = reportClient.isMetricInstalled(clientId);
                 for (int i = 0; i < dsList.dataSourceList.Count; i++)
                 {
@@ -836,10 +836,10 @@ namespace GALLANIX.WebServer.Controllers
                             }
                             else
                             {
-                                var reportsCVCloudDBContext = provider.GetService<ICommServeRESTApiDBContext>();
+                                var commServeDBContext = provider.GetService<ICommServeRESTApiDBContext>();
                                 string name = string.Empty;
                                 string csname = string.Empty;
-                                reportsCVCloudDBContext.GetCSName(ref name, ref csname);
+                                commServeDBContext.GetCSName(ref name, ref csname);
                                 if (string.IsNullOrEmpty(csname))
                                 {
                                     Logger.Write(Severity.Error, " Unable to get the CSName from database");
@@ -881,9 +881,9 @@ namespace GALLANIX.WebServer.Controllers
                                                         if(string.IsNullOrEmpty(deleteUrlResponse))
                                                             Logger.Write(Severity.Error, $"GetResponseStream failed for [{dsId}] ");
                                                     }
-                                                   DM2ContentIndexingMsg.Error dm2MigCenterDeleteReqErr = new DM2ContentIndexingMsg.Error();
-                                                    XMLDecoder.ReadXml(deleteUrlResponse, dm2MigCenterDeleteReqErr);
-                                                    if (dm2MigCenterDeleteReqErr.errorCode == 0)
+                                                   DM2ContentIndexingMsg.Error deleteDataSourceError = new DM2ContentIndexingMsg.Error();
+                                                    XMLDecoder.ReadXml(deleteUrlResponse, deleteDataSourceError);
+                                                    if (deleteDataSourceError.errorCode == 0)
                                                     {
                                                         Logger.Write(Severity.Trace, "Successfully deleted the data {0} for data sourcename {1}",deleteUrlResponse, dsName);
                                                     }
@@ -1120,8 +1120,8 @@ namespace GALLANIX.WebServer.Controllers
                                             {
                                                 if (dsList.dataSourceList != null)
                                                 {
-                                                    CVReportSearchMsg temp = dsList.dataSourceList.Find(x => x.datasourceId == dsId);
-                                                    if (temp != null)
+                                                    CVReportSearchMsg dataSource = dsList.dataSourceList.Find(x => x.datasourceId == dsId);
+                                                    if (dataSource != null)
                                                     {
 
                                                         JObject jdocItem = (JObject)docItem;
@@ -1129,13 +1129,13 @@ namespace GALLANIX.WebServer.Controllers
                                                         List<JToken> jTokenToAdd = new List<JToken>();
                                                         foreach (JToken jtToken in jdocItem.Children())
                                                         {
-                                                            if (temp.metaData != null && temp.metaData.columnList != null)
+                                                            if (dataSource.metaData != null && dataSource.metaData.columnList != null)
                                                             {
 
                                                                 JProperty jProperty = jtToken as JProperty;
                                                                 if (jProperty != null)
                                                                 {
-                                                                    NameValue colName = temp.metaData.columnList.Find(x => x.name == jProperty.Name);
+                                                                    NameValue colName = dataSource.metaData.columnList.Find(x => x.name == jProperty.Name);
                                                                     if (colName != null)
                                                                     {
                                                                         JProperty jprop = new JProperty(colName.value, jProperty.Value);
