@@ -41,15 +41,13 @@ namespace GALLANIX.WebServer.Controllers
         public ReportsController(IServiceProvider serviceProvider) : base(serviceProvider)
         {
             this.provider = serviceProvider;
-            int applicationInstanceMode = 0;
             Guid sso = new Guid();
 
             base.WebSessionInfo.GetLoggedInUserInfo(ref sso,
-                ref applicationInstanceMode,
+                ref LoggedInUserId,
                 ref LoggedInUsername);
-            LoggedInUserId = applicationInstanceMode;
 
-            this.CurrentLocaleId = (int)base.WebSessionInfo.LocaleId;
+            this.CurrentLocaleId = base.WebSessionInfo.LocaleId;
         }
 
         [HttpGet("SyncCommcellGroupAssociation")]
@@ -239,14 +237,14 @@ namespace GALLANIX.WebServer.Controllers
             {
                 var webDbContext = new CVCloudDBContext(provider);
                 if (webDbContext.IsMetricsReportingServer())
-                    resp.id = (uint)1;
+                    resp.id = 1;
                 else
-                    resp.id = (uint)0;
+                    resp.id = 0;
             }
             catch (System.Exception ex)
             {
                 Logger.Write(Severity.Error, ex);
-                resp.id = (uint)2;
+                resp.id = 2;
                 resp.name = "";
             }
             return Ok(resp);
@@ -363,18 +361,18 @@ namespace GALLANIX.WebServer.Controllers
                 CVReportSearchMsgList dsList = report.ReportSearchDataSourceInfo(false);
                 if (dsList != null)
                 {
-                    if (dsList != null && dsList.dataSourceList != null && dsList.dataSourceList.Count > 0)
-                        resp.id = (uint)1;
+                    if (dsList.dataSourceList != null && dsList.dataSourceList.Count > 0)
+                        resp.id = 1;
                     else
-                        resp.id = (uint)0;
+                        resp.id = 0;
                 }
                 else
-                    resp.id = (uint)0;
+                    resp.id = 0;
             }
             catch (System.Exception ex)
             {
                 Logger.Write(Severity.Error, ex);
-                resp.id = (uint)2;
+                resp.id = 2;
                 resp.name = "";
             }
             return Ok(resp);
@@ -441,7 +439,7 @@ namespace GALLANIX.WebServer.Controllers
                     if (url != string.Empty)
                     {
                         url = url + @"/RestServlet/GetCustomerLicenseUsage?ccguid=" + WebUtility.UrlEncode(ccguid);
-                        Logger.Write(Severity.Info, $"Forwarding request to url: {url.ToString()}");
+                        Logger.Write(Severity.Info, $"Forwarding request to url: {url}");
                         using WebResponse wr = SendHTTPRequest(url, "GET", "", 30 * 1000, true);
                         if (wr != null)
                         {
@@ -450,7 +448,7 @@ namespace GALLANIX.WebServer.Controllers
                             xmlDoc.XmlResolver = null;
                             xmlDoc.Load(httpResp.GetResponseStream());
                             response = xmlDoc.OuterXml;
-                            Logger.Write(Severity.Info, $"response returned: {response.ToString()}");
+                            Logger.Write(Severity.Info, $"response returned: {response}");
                         }
                         else
                         {
@@ -502,7 +500,7 @@ namespace GALLANIX.WebServer.Controllers
                     if (url != string.Empty)
                     {
                         url = url + @"/RestServlet/MetallicLicenseKey";
-                        Logger.Write(Severity.Info, $"Forwarding request to url: {url.ToString()}");
+                        Logger.Write(Severity.Info, $"Forwarding request to url: {url}");
                         using WebResponse wr = SendHTTPRequest(url, "POST", XMLEncoder.encode(request), 30 * 1000, true);
                         if (wr != null)
                         {
@@ -634,7 +632,7 @@ namespace GALLANIX.WebServer.Controllers
                     }
                     else if (msg.type == CVReportSearchMsgType.REPORT_SEARCH_DATASOURCE_TYPE_CUSTOM)
                     {
-                        int retVal = report.CheckEntityPermission(LoggedInUserId, 131, (int)msg.reportId);
+                        int retVal = report.CheckEntityPermission(LoggedInUserId, 131, msg.reportId);
                         if (retVal == 1)
                         {
                             if (fq_str.Length > 0)
@@ -704,7 +702,7 @@ namespace GALLANIX.WebServer.Controllers
                 {
                     r_qry.Append("&fq=");
                     fq_str.Append("data_source:\"");
-                    fq_str.Append((int)-3);
+                    fq_str.Append(-3);
                     fq_str.Append("\"");
                     r_qry.Append(fq_str.ToString());
                 }
@@ -714,7 +712,7 @@ namespace GALLANIX.WebServer.Controllers
                 if (customFederationId > 0)
                 {
                     Logger.Write(Severity.Trace, string.Format("Custom federation id [{0}] ,Custom federation Handler [{1}], query {2}", customFederationId, r_handlerName, r_qry));
-                    Error dcError = new DCubeSearch().getInstance(DCubeSearch.DCubeSearchType.DCUBE_API_BASED_QUERY).PerformSearch((int)LoggedInUserId, customFederationId, r_handlerName, r_qry.ToString(), null, ref r_request_out);
+                    Error dcError = new DCubeSearch().getInstance(DCubeSearch.DCubeSearchType.DCUBE_API_BASED_QUERY).PerformSearch(LoggedInUserId, customFederationId, r_handlerName, r_qry.ToString(), null, ref r_request_out);
                     if (null != dcError && dcError.errorCode > 0)
                     {
                         response.errorCode = dcError.errorCode;
@@ -734,7 +732,7 @@ namespace GALLANIX.WebServer.Controllers
                 {
                     string m_request_out = "";
                     Logger.Write(Severity.Trace, string.Format("Metrics federation id [{0}] ,Metrics federation Handler [{1}], query {2}", metricFederationId, m_handlerName, m_qry));
-                    Error dcError = new DCubeSearch().getInstance(DCubeSearch.DCubeSearchType.DCUBE_API_BASED_QUERY).PerformSearch((int)LoggedInUserId, metricFederationId, m_handlerName, m_qry.ToString(), null, ref m_request_out);
+                    Error dcError = new DCubeSearch().getInstance(DCubeSearch.DCubeSearchType.DCUBE_API_BASED_QUERY).PerformSearch(LoggedInUserId, metricFederationId, m_handlerName, m_qry.ToString(), null, ref m_request_out);
                     if (null != dcError && dcError.errorCode > 0)
                     {
                         response.errorCode = dcError.errorCode;
@@ -996,8 +994,6 @@ namespace GALLANIX.WebServer.Controllers
                         case CommonMsg.OperationType.ADD:
                         case CommonMsg.OperationType.EDIT:
                             string xmlInput = string.Empty;
-                            string strWorkflowName = string.Empty;
-                            strWorkflowName = workflowName;
                             companyReqObj.userId = LoggedInUserId;
                             xmlInput = XmlManagedMsg.XMLEncoder.encode(companyReqObj);
                             xmlInput = "<inputs><inputXml>" + xmlInput + "</inputXml></inputs>";
@@ -1015,7 +1011,7 @@ namespace GALLANIX.WebServer.Controllers
 
                             StartWorkflow wfMsg = new StartWorkflow()
                             {
-                                workflow = new WorkflowEntity() { workflowName = strWorkflowName },
+                                workflow = new WorkflowEntity() { workflowName = workflowName },
                                 options = xmlInput,
                                 outputFormat = (outputFormat != null && outputFormat.Contains("application/json")) ? OutputFormat.JSON : OutputFormat.XML
                             };
@@ -1101,7 +1097,7 @@ namespace GALLANIX.WebServer.Controllers
                     JObject grouped = (JObject)joResponse["grouped"];
                     if (grouped != null)
                     {
-                        JToken dsgrouped = (JToken)grouped["data_source"];
+                        JToken dsgrouped = grouped["data_source"];
                         if (dsgrouped != null)
                         {
                             JArray jGroupArray = (JArray)dsgrouped["groups"];
@@ -1193,10 +1189,10 @@ namespace GALLANIX.WebServer.Controllers
                 req.user = new CvEntitiesMsg.UserEntity();
                 req.user.userId = LoggedInUserId;
                 CVWebHandlerWebReport handler = new CVWebHandlerWebReport();
-                WebReportMsg.CloudMetricsUserResp resp = handler.CloudSurveyUser(req, LoggedInUserId) as WebReportMsg.CloudMetricsUserResp;
+                WebReportMsg.CloudMetricsUserResp resp = handler.CloudSurveyUser(req, LoggedInUserId);
                 if (resp != null)
                 {
-                    if ((0 == resp.surveycapability))
+                    if (0 == resp.surveycapability)
                     {
                         if (resp.commcells != null)
                         {
@@ -1239,9 +1235,7 @@ namespace GALLANIX.WebServer.Controllers
                     }
                 }
 
-                WebResponse response = request.GetResponse();
-
-                return response;
+                return request.GetResponse();
             }
             catch (WebException wex)
             {
